@@ -9,21 +9,16 @@ namespace AudioConverter
     /// One input file in a batch. Index and InputPath are fixed at creation, and the remaining
     /// properties are updated as analysis and conversion proceed.
     /// </summary>
-    internal sealed class AudioItem
+    internal sealed partial class AudioItem
     {
-        public AudioItem(int index, string path)
-        {
-            Index = index;
-            InputPath = path;
-            // Size is read once, when the item is created. A missing or unreadable file gives 0,
-            // and FileSize does not change after that.
-            FileSize = SafeFileSize(path);
-        }
-
         public int Index { get; }
         public string InputPath { get; }
         public string FileName { get { return Path.GetFileName(InputPath); } }
         public long FileSize { get; }
+        /// <summary>
+        /// The fields from here down are per-run state; the form resets them before every
+        /// conversion.
+        /// </summary>
         public ItemState State { get; set; }
         public int Progress { get; set; }
         public string OutputPath { get; set; }
@@ -128,7 +123,7 @@ namespace AudioConverter
         }
     }
 
-    internal sealed class QualityPreset
+    internal sealed partial class QualityPreset
     {
         public QualityPreset(string label, string summary, string arguments)
         {
@@ -151,7 +146,7 @@ namespace AudioConverter
     /// One output choice. Several entries can share an extension or codec and differ only in
     /// container, sample format or extra options.
     /// </summary>
-    internal sealed class OutputFormat
+    internal sealed partial class OutputFormat
     {
         public OutputFormat(string id, string displayName, string extension, string formatName, string codec,
             string extraArguments, int maxChannels, int fixedChannels, int fixedSampleRate, bool lossless,
