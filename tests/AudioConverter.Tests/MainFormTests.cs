@@ -71,8 +71,7 @@ namespace AudioConverter.Tests
             using (MainForm form = new MainForm(new[] { Touch("a.wav"), Touch("b.wav") }))
             {
                 FileCard first = Cards(form)[0];
-                System.Drawing.Rectangle remove = (System.Drawing.Rectangle)Ui.Call(first, "ButtonRect", 0);
-                Ui.Call(first, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, remove.X + 4, remove.Y + 4, 0));
+                Ui.ClickCard(first, 0);
                 Assert.True(first.IsDisposed);
                 Assert.Equal(new[] { "b.wav" }, Ui.Field<List<AudioItem>>(form, "_items").Select(i => i.FileName));
                 Assert.Equal("File removed.", Ui.Status(form));
