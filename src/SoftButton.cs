@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -23,7 +24,7 @@ namespace AudioConverter
 
         protected override void OnKeyUp(KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Space && Enabled) OnClick(System.EventArgs.Empty);
+            if (e.KeyCode == Keys.Space && Enabled) OnClick(EventArgs.Empty);
             base.OnKeyUp(e);
         }
 
