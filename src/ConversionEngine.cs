@@ -451,7 +451,7 @@ namespace AudioConverter
                 RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8,
                 StandardErrorEncoding = Encoding.UTF8,
-                WorkingDirectory = Path.GetDirectoryName(executable) ?? Environment.CurrentDirectory
+                WorkingDirectory = Environment.CurrentDirectory
             };
 
             using (var process = new Process { StartInfo = info, EnableRaisingEvents = false })

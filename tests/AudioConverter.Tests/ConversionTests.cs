@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -63,6 +64,20 @@ namespace AudioConverter.Tests
             }
             Assert.Equal(original, File.ReadAllBytes(wav));
             Assert.Empty(Directory.GetFiles(_dir, ".*"));
+
+            // A bare file name is read from the current directory, where its output goes too.
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _dir;
+            try
+            {
+                ConversionRequest request = new ConversionRequest { Items = new List<AudioItem> { new AudioItem(0, "a.wav") }, Format = OutputFormats.ById("ogg_opus") };
+                Assert.Equal(1, new ConversionEngine().ConvertAsync(request, null, CancellationToken.None).Result.Succeeded);
+                Assert.Equal("OggS", Head(InDir("a.opus"), 4));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
         }
 
         [Fact]
