@@ -455,16 +455,15 @@ namespace AudioConverter
         private void LayoutWorkspace()
         {
             if (_initializing) return;
-            int outer = U(28), topTop = U(22), bottomMargin = U(28), gap = U(22);
-            Rectangle available = new Rectangle(outer, topTop,
-                Math.Max(U(200), _main.ClientSize.Width - outer - bottomMargin),
-                Math.Max(U(200), _main.ClientSize.Height - topTop - U(14)));
+            int outer = U(28), topMargin = U(22), rightMargin = U(28);
+            Rectangle available = new Rectangle(outer, topMargin,
+                Math.Max(U(200), _main.ClientSize.Width - outer - rightMargin),
+                Math.Max(U(200), _main.ClientSize.Height - topMargin - U(14)));
 
             int settingsWidth = U(344);
             int settingsGap = U(22);
             // Narrow windows get a slimmer settings card so the queue keeps more room.
             if (available.Width < U(900)) settingsWidth = U(320);
-            int settingsLeft = available.Right - settingsWidth;
             // The queue column takes what is left after the settings card and its gap, with a
             // floor of U(260).
             int queueWidth = Math.Max(U(260), available.Width - settingsWidth - settingsGap);
