@@ -13,7 +13,7 @@ namespace AudioConverter
         /// Converts a design size at 100% scaling into device pixels, rounded to the nearest pixel.
         /// For example, at scale 1.5, U(56) gives 84.
         /// </summary>
-        private int U(float designPixels) { return (int)Math.Round((double)(designPixels * _scale)); }
+        private int U(float designPixels) { return (int)Math.Round(designPixels * _scale); }
 
         public AboutDialog()
         {
@@ -134,7 +134,7 @@ namespace AudioConverter
             // Text too long for the fixed width ends in an ellipsis.
             return new Label { Text = text, AutoSize = false, BackColor = Color.White, ForeColor = color, Font = font, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false, AutoEllipsis = true };
         }
-        private static Label Section(string text) { var l = TextLabel(text, Theme.Semibold(7.9f), Theme.TextMuted); return l; }
+        private static Label Section(string text) { return TextLabel(text, Theme.Semibold(7.9f), Theme.TextMuted); }
         /// <summary>
         /// Multi-line blocks are top-aligned so their first line stays level with the heading
         /// above.

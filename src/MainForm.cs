@@ -1187,7 +1187,7 @@ namespace AudioConverter
                 WindowStyle = ProcessWindowStyle.Hidden,
                 RedirectStandardError = true,
                 RedirectStandardOutput = false,
-                StandardErrorEncoding = System.Text.Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8,
                 WorkingDirectory = Path.GetDirectoryName(ffmpeg) ?? Environment.CurrentDirectory
             };
 

@@ -47,7 +47,7 @@ namespace AudioConverter
             Description = description ?? string.Empty;
             // A null or empty list is replaced by one "Standard" preset, so Qualities is never
             // empty.
-            Qualities = (qualities != null && qualities.Count > 0) ? (IList<QualityPreset>)qualities : new[] { new QualityPreset("Standard", QualityMode.Fixed, 0, "Balanced output for everyday use.") };
+            Qualities = (qualities != null && qualities.Count > 0) ? qualities : new[] { new QualityPreset("Standard", QualityMode.Fixed, 0, "Balanced output for everyday use.") };
             // Clamped into range, so 5 with three presets becomes 2 and -1 becomes 0.
             // DefaultPreset and the form's SelectedIndex rely on this.
             DefaultQuality = Math.Max(0, Math.Min(defaultQuality, Qualities.Count - 1));
